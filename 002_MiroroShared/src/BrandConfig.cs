@@ -1,0 +1,22 @@
+namespace Miroro.Shared;
+
+public sealed class BrandConfig
+{
+    public string AppName { get; set; } = "Miroro Launcher";
+    public string CompanyName { get; set; } = "Miroro";
+    public string ServerName { get; set; } = "Miroro";
+    public string LauncherVersion { get; set; } = "";
+    public string WindowTitle { get; set; } = "Miroro Launcher";
+    public string DiscordInviteUrl { get; set; } = "https://discord.gg/example";
+    public string WebsiteUrl { get; set; } = "https://play.example";
+
+    // Compatibilité avec les anciens launcher.config.json.
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string DiscordUrl
+    {
+        // Alias of DiscordInviteUrl: both names read and write the same value. JsonIgnore keeps
+        // this alias out of the JSON.
+        get => DiscordInviteUrl;
+        set => DiscordInviteUrl = value;
+    }
+}
