@@ -1,5 +1,8 @@
 using Miroro.Launcher.Models;
 using System.Text.Json;
+using System;
+using System.IO;
+using System.Linq;
 
 namespace Miroro.Launcher.Services;
 

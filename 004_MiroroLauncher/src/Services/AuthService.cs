@@ -6,6 +6,12 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Miroro.Shared;
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using Miroro.Launcher.Models;
 
 namespace Miroro.Launcher.Services;
 

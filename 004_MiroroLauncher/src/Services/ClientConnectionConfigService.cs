@@ -1,5 +1,10 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Miroro.Launcher.Models;
 
 namespace Miroro.Launcher.Services;
 

@@ -1,5 +1,9 @@
 using Miroro.Launcher.Models;
 using System.Xml.Linq;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 
 namespace Miroro.Launcher.Services;
 

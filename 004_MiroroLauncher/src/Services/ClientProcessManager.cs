@@ -1,3 +1,9 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
 namespace Miroro.Launcher.Services;
 
 public sealed class ClientProcessManager

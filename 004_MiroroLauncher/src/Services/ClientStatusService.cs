@@ -1,5 +1,7 @@
 using Miroro.Launcher.Models;
 using System.Diagnostics;
+using System;
+using System.IO;
 
 namespace Miroro.Launcher.Services;
 

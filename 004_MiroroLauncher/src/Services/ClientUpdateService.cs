@@ -629,7 +629,7 @@ public sealed class ClientUpdateService : IDisposable
             if (!File.Exists(GetGameExecutablePath()))
             {
                 throw new UpdateException(
-                    UpdateErrorKind.SourceNotFound,
+                    UpdateErrorKind.ObjectUnavailable,
                     "Installation incomplete : executable du jeu introuvable.",
                     null, GetGameExecutablePath());
             }
@@ -664,7 +664,7 @@ public sealed class ClientUpdateService : IDisposable
     {
         if (!quiet)
         {
-            _progress.Stage(UpdateStage.PrepareScan);
+            _progress.Stage(UpdateStage.Manifest);
         }
         var fetch = await _manifests.FetchAsync(cancellationToken);
         // Every fetch, quiet or not, replaces LastManifest, and CriticalFilesPresentAsync relies
@@ -874,10 +874,10 @@ public sealed class ClientUpdateService : IDisposable
         /// </summary>
         private static readonly (UpdateStage Stage, double From, double To)[] Weights =
         {
-            (UpdateStage.PrepareScan, 0, 2),
-            (UpdateStage.Verify, 2, 12),
+            (UpdateStage.Manifest, 0, 2),
+            (UpdateStage.Verification, 2, 12),
             (UpdateStage.Download, 12, 94),
-            (UpdateStage.Finalize, 94, 99),
+            (UpdateStage.Finalization, 94, 99),
             (UpdateStage.Cleanup, 99, 100)
         };
 
@@ -925,7 +925,7 @@ public sealed class ClientUpdateService : IDisposable
             _stage = stage;
             // A stage change counts as activity for the watchdog.
             _owner.LastActivityUtc = DateTime.UtcNow;
-            if (stage == UpdateStage.Verify)
+            if (stage == UpdateStage.Verification)
             {
                 _verificationPasses++;
                 if (_verificationPasses >= 2)
@@ -940,7 +940,7 @@ public sealed class ClientUpdateService : IDisposable
                 _verifFrom = 0;
                 _verifTo = 70;
             }
-            if (stage == UpdateStage.Finalize)
+            if (stage == UpdateStage.Finalization)
             {
                 _finalisationPasses++;
                 if (_finalisationPasses >= 2)
@@ -952,10 +952,10 @@ public sealed class ClientUpdateService : IDisposable
             }
             _owner.StatusChanged?.Invoke(stage switch
             {
-                UpdateStage.PrepareScan => "VERIFICATION",
-                UpdateStage.Verify => "VERIFICATION",
+                UpdateStage.Manifest => "VERIFICATION",
+                UpdateStage.Verification => "VERIFICATION",
                 UpdateStage.Download => "TELECHARGEMENT",
-                UpdateStage.Finalize => "FINALISATION",
+                UpdateStage.Finalization => "FINALISATION",
                 _ => "NETTOYAGE"
             });
             // Téléchargement : la barre part des octets déjà locaux du grand total
@@ -978,12 +978,12 @@ public sealed class ClientUpdateService : IDisposable
                 // the two sources from fighting.
                 return;
             }
-            if (_stage == UpdateStage.Verify)
+            if (_stage == UpdateStage.Verification)
             {
                 // Scan/vérif peut avoir lieu deux fois ; la barre ne revient jamais en arrière
                 percent = _verifFrom + ((_verifTo - _verifFrom) * Math.Clamp(percent, 0, 100) / 100);
             }
-            else if (_stage == UpdateStage.Finalize && _finalisationPasses >= 2)
+            else if (_stage == UpdateStage.Finalization && _finalisationPasses >= 2)
             {
                 // On the second pass, 50% of the stage maps to 75.
                 percent = 50 + (Math.Clamp(percent, 0, 100) / 2);
@@ -996,9 +996,9 @@ public sealed class ClientUpdateService : IDisposable
             // First throws if the current stage is missing from Weights, so every stage that is
             // emitted must be listed.
             var weight = Weights.First(w => w.Stage == _stage);
-            if (_stage == UpdateStage.Finalize)
+            if (_stage == UpdateStage.Finalization)
             {
-                // Install progress is raised only during Finalize and Cleanup.
+                // Install progress is raised only during Finalization and Cleanup.
                 _owner.InstallProgressChanged?.Invoke(Math.Clamp(percent, 0, 100));
             }
             else if (_stage == UpdateStage.Cleanup)

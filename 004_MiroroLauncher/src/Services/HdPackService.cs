@@ -10,6 +10,13 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
 using Miroro.Update;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Miroro.Launcher.Services;
 
@@ -285,7 +292,7 @@ public sealed class HdPackService
             var required = missing + 200L * 1024 * 1024;
             if (freeClient < required)
             {
-                throw new UpdateException(UpdateErrorKind.DiskFull, "hd_pack_disk_full", null, (required - freeClient).ToString(CultureInfo.InvariantCulture));
+                throw new UpdateException(UpdateErrorKind.InsufficientDiskSpace, "hd_pack_disk_full", null, (required - freeClient).ToString(CultureInfo.InvariantCulture));
             }
             // Staging holds one file at a time before it is moved out, so a staging drive separate
             // from the client only needs room for the largest missing file.
@@ -294,7 +301,7 @@ public sealed class HdPackService
                 var freeStaging = new DriveInfo(stagingDrive).AvailableFreeSpace;
                 if (freeStaging < largest + 200L * 1024 * 1024)
                 {
-                    throw new UpdateException(UpdateErrorKind.DiskFull, "hd_pack_disk_full", null, (largest + 200L * 1024 * 1024 - freeStaging).ToString(CultureInfo.InvariantCulture));
+                    throw new UpdateException(UpdateErrorKind.InsufficientDiskSpace, "hd_pack_disk_full", null, (largest + 200L * 1024 * 1024 - freeStaging).ToString(CultureInfo.InvariantCulture));
                 }
             }
         }

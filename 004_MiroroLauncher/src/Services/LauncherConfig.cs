@@ -21,6 +21,17 @@ public sealed class LauncherConfig : MiroroConfig
     public static LauncherConfig Load()
     {
         var config = Create<LauncherConfig>();
+        // launcher.config.json beside the executable, when present, replaces the compiled defaults
+        // section by section.
+        var file = Path.Combine(AppContext.BaseDirectory, "launcher.config.json");
+        if (File.Exists(file))
+        {
+            var loaded = Load<MiroroConfig>(file);
+            (config.Brand, config.Cdn, config.Paths, config.Network, config.Update, config.DiscordRichPresence) =
+                (loaded.Brand, loaded.Cdn, loaded.Paths, loaded.Network, loaded.Update, loaded.DiscordRichPresence);
+            (config.LaunchMode, config.AutoLoginOnStartup, config.RememberPasswords) =
+                (loaded.LaunchMode, loaded.AutoLoginOnStartup, loaded.RememberPasswords);
+        }
         config.StateProfile = "server";
         // Throws InvalidOperationException, so a bad URL stops loading rather than yielding a
         // config.

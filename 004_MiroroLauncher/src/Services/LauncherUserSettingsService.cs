@@ -1,5 +1,7 @@
 using System.Text.Json;
 using Miroro.Launcher.Models;
+using System;
+using System.IO;
 
 namespace Miroro.Launcher.Services;
 

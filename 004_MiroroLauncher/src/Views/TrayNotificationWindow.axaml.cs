@@ -1,4 +1,8 @@
+using System;
 using Miroro.Update;
+using Avalonia;
+using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.Controls;
 using Avalonia.Controls.Notifications;
 using Avalonia.Interactivity;
@@ -13,13 +17,65 @@ namespace Miroro.Launcher.Views;
 internal sealed class TrayNotificationWindow : Window
 {
     public event Action? RestoreRequested;
+
+    // Duree d'affichage avant la fermeture automatique.
+    private static readonly TimeSpan AutoCloseDelay = TimeSpan.FromSeconds(8);
+
+    public TrayNotificationWindow(string title, string message)
+    {
+        // Taille fixe : PositionNearNotificationArea lit Width et Height.
+        Width = 300;
+        Height = 90;
+        Title = title;
+        SystemDecorations = SystemDecorations.None;
+        Topmost = true;
+        ShowInTaskbar = false;
+        CanResize = false;
+        ShowActivated = false;
+        WindowStartupLocation = WindowStartupLocation.Manual;
+        Background = new SolidColorBrush(Color.Parse("#10151D"));
+        Content = new Border
+        {
+            BorderBrush = new SolidColorBrush(Color.Parse("#A9CF3B")),
+            BorderThickness = new Thickness(1),
+            Padding = new Thickness(14, 10),
+            Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand),
+            Child = new StackPanel
+            {
+                Spacing = 4,
+                VerticalAlignment = VerticalAlignment.Center,
+                Children =
+                {
+                    new TextBlock { Text = title, FontWeight = FontWeight.SemiBold, Foreground = Brushes.White },
+                    new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.Parse("#C9D2DC")) }
+                }
+            }
+        };
+
+        var autoClose = new AutoCloseState
+        {
+            timer = new DispatcherTimer { Interval = AutoCloseDelay },
+            owner = this
+        };
+        autoClose.timer.Tick += autoClose.OnTimerTick;
+        Opened += OnOpened;
+        Opened += (_, _) => autoClose.timer.Start();
+        // Une fenetre fermee par un clic ne doit plus recevoir de tic.
+        Closed += (_, _) => autoClose.timer.Stop();
+        PointerPressed += OnPointerPressed;
+    }
+
     private void PositionNearNotificationArea()
     {
-        var screen = Screens.Primary?.WorkingArea;
+        // Sans ecran principal declare (certains serveurs X), l'ecran de la fenetre sert.
+        var ecran = Screens.Primary ?? Screens.ScreenFromWindow(this);
+        var screen = ecran?.WorkingArea;
         if (screen is null) return;
         // Keeps an 18 px margin from the working area's bottom-right corner; right 1920 and width
         // 300 give x 1602.
-        Position = new Avalonia.PixelPoint(screen.Value.Right - (int)Width - 18, screen.Value.Bottom - (int)Height - 18);
+        // Width et Height sont en pixels independants, la zone de travail en pixels physiques.
+        var scaling = ecran!.Scaling;
+        Position = new Avalonia.PixelPoint(screen.Value.Right - (int)(Width * scaling) - 18, screen.Value.Bottom - (int)(Height * scaling) - 18);
     }
     private void OnPointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
     {
