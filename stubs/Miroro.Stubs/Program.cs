@@ -7,16 +7,17 @@ namespace Miroro.Stubs;
 
 public static class Program
 {
-    const string Usage = "Usage: Miroro.Stubs [--cdn <release folder>] [--accounts <accounts.json>] [--port <n>] [--game-port <n>]";
+    const string Usage = "Usage: Miroro.Stubs [--cdn <release folder>] [--accounts <accounts.json>] [--port <n>] [--game-port <n>] [--auth-port <n>]";
 
     /// <summary>
     /// <c>--cdn</c> and <c>--accounts</c> are served over HTTP on <c>--port</c> (0 = any free port);
-    /// <c>--game-port</c> starts the game server, which the API names as the auth host.
+    /// <c>--game-port</c> starts the game server, which the API names as the auth host (or the game
+    /// server of another instance, named by <c>--auth-port</c>).
     /// </summary>
     public static async Task<int> Main(string[] args)
     {
         string? cdn = null, accounts = null;
-        int port = 0, gamePort = -1;
+        int port = 0, gamePort = -1, authPort = 5555;
         for (var i = 0; i + 1 < args.Length; i += 2)
         {
             switch (args[i])
@@ -25,6 +26,7 @@ public static class Program
                 case "--accounts": accounts = args[i + 1]; break;
                 case "--port": port = int.Parse(args[i + 1]); break;
                 case "--game-port": gamePort = int.Parse(args[i + 1]); break;
+                case "--auth-port": authPort = int.Parse(args[i + 1]); break;
                 default: Console.Error.WriteLine(Usage); return 2;
             }
         }
@@ -40,7 +42,7 @@ public static class Program
             await Task.Delay(Timeout.Infinite);
             return 0;
         }
-        var app = Build(cdn, port, accounts, game?.Port ?? 5555);
+        var app = Build(cdn, port, accounts, game?.Port ?? authPort);
         await app.StartAsync();
         Console.WriteLine("HTTP stand-in: " + string.Join(", ", app.Urls) + "/"
             + (cdn is null ? "" : " CDN -> " + Path.GetFullPath(cdn)) + (accounts is null ? "" : " API accounts -> " + Path.GetFullPath(accounts)));
