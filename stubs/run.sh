@@ -18,6 +18,7 @@ if [ ! -f "$work/cdn/manifest.win.json" ]; then
   dotnet "$root/003_MiroroUpdate/Publisher/$bin/Miroro.Publisher.dll" build --app "$root/stubs/sample-client" \
     --out "$work/cdn" --version 1 --key "$root/stubs/keys/test-manifest.private.key"
 fi
+[ -d "$work/cdn/pack-hd" ] || cp -r "$root/stubs/pack-hd" "$work/cdn/pack-hd"
 
 stubs="$root/stubs/Miroro.Stubs/$bin/Miroro.Stubs.dll"
 dotnet "$stubs" --cdn "$work/cdn" --accounts "$work/accounts.json" --port "$http_port" --auth-port "$game_port" &
@@ -44,6 +45,8 @@ cat > "$launcher_dir/launcher.config.json" <<JSON
 }
 JSON
 
+# The sample client's Dofus.exe starts the game client stand-in of this repository.
+export MIRORO_REPO="$root"
 cd "$launcher_dir"
 if [ -n "${DISPLAY:-}" ]; then
   dotnet "Miroro Launcher.dll"

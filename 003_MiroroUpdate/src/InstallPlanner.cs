@@ -67,7 +67,7 @@ public static class InstallPlanner
                     var wrapped = UpdateException.Wrap(exception, UpdateErrorKind.FileLocked);
                     // The rethrow keeps Wrap's kind and message but also attaches the original
                     // exception and the manifest path of the failing file.
-                    throw new UpdateException(wrapped.Kind, wrapped.Message, exception, item.file.Path);
+                    throw new UpdateException(wrapped.Kind, wrapped.Message, exception, item.file.Path) { Files = [item.file.Path] };
                 }
 
                 results[item.index] = plan;

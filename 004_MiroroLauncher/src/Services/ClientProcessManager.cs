@@ -46,7 +46,7 @@ public sealed class ClientProcessManager
 
     public Task<int> ClearClientCacheAsync(CancellationToken cancellationToken = default)
     {
-        return ClearClientCacheAtAsync(_config.Paths.CachePath, cancellationToken);
+        return ClearClientCacheAtAsync(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), cancellationToken);
     }
 
     public Task<int> ClearClientCacheAtAsync(string appData, CancellationToken cancellationToken = default)

@@ -1,33 +1,14 @@
 using System;
-using System.Threading.Tasks;
 
 namespace Miroro.Launcher.Services;
 
 public static class LauncherSelfUpdaterFactory
 {
     /// <summary>
-    /// The manifest publishes a launcher only for "win" and "mac"; the Windows updater accepts
-    /// only Windows executables. Any other system gets an updater that never offers an update.
+    /// macOS reads the "mac" manifest and swaps its bundle by script. Every other system reads the
+    /// "win" manifest (Manifest.PlatformOfCurrentMachine) and takes the Windows path; off Windows
+    /// that path stops at the hand-over, because the published updater is a Windows program.
     /// </summary>
     public static ILauncherSelfUpdater Create(LauncherConfig config)
-    {
-        if (OperatingSystem.IsMacOS())
-        {
-            return new MacLauncherSelfUpdater(config);
-        }
-
-        if (OperatingSystem.IsWindows())
-        {
-            return new WindowsLauncherSelfUpdater(config);
-        }
-
-        return new NoLauncherSelfUpdater();
-    }
-
-    private sealed class NoLauncherSelfUpdater : ILauncherSelfUpdater
-    {
-        public Task<LauncherSelfUpdateResult> CheckAndPrepareAsync() => Task.FromResult(new LauncherSelfUpdateResult());
-
-        public bool LaunchExternalUpdater(LauncherSelfUpdateResult result) => false;
-    }
+        => OperatingSystem.IsMacOS() ? new MacLauncherSelfUpdater(config) : new WindowsLauncherSelfUpdater(config);
 }

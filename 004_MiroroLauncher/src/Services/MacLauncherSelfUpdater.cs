@@ -81,13 +81,37 @@ internal sealed class MacLauncherSelfUpdater : LauncherSelfUpdaterBase
         // it only after a full success.
         File.WriteAllText(TargetMarkerPath, result.TargetPath);
         string script = Path.Combine(GetUpdatesDirectory(), "apply-update.sh");
+        File.WriteAllText(script, BuildApplyScript(result, bundle, staging));
+
+        if (!OperatingSystem.IsWindows())
+        {
+            // Mode 0744 (rwxr--r--): only the owner may run or edit the script.
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
+        }
+
+        Log("SELF UPDATE launching bundle swap script");
+        using Process? process = Process.Start(new ProcessStartInfo
+        {
+            FileName = "/bin/sh",
+            ArgumentList = { script },
+            UseShellExecute = false,
+            CreateNoWindow = true
+        });
+        // True only means the script started; the swap happens after this process exits. Disposing
+        // the Process handle does not stop the script.
+        return process != null;
+    }
+
+    /// <summary>Texte de apply-update.sh, produit sans rien lancer.</summary>
+    internal string BuildApplyScript(LauncherSelfUpdateResult result, string bundle, string staging)
+    {
         string logPath = LogPath;
 
         // The script polls every 0.5 s until this process has exited. It then moves the current
         // bundle to the backup path and moves the new one into place. If that second move fails,
         // the backup goes back. The zip and staging are always removed, and the target is always
         // reopened, whether or not the swap succeeded.
-        File.WriteAllText(script, string.Join('\n',
+        return string.Join('\n',
             "#!/bin/sh",
             "PID=" + Environment.ProcessId,
             "while kill -0 \"$PID\" 2>/dev/null; do sleep 0.5; done",
@@ -109,25 +133,7 @@ internal sealed class MacLauncherSelfUpdater : LauncherSelfUpdaterBase
             "rm -f " + ShellQuote(result.UpdatePath),
             "rm -rf " + ShellQuote(staging),
             "open " + ShellQuote(result.TargetPath),
-            ""));
-
-        if (!OperatingSystem.IsWindows())
-        {
-            // Mode 0744 (rwxr--r--): only the owner may run or edit the script.
-            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
-        }
-
-        Log("SELF UPDATE launching bundle swap script");
-        using Process? process = Process.Start(new ProcessStartInfo
-        {
-            FileName = "/bin/sh",
-            ArgumentList = { script },
-            UseShellExecute = false,
-            CreateNoWindow = true
-        });
-        // True only means the script started; the swap happens after this process exits. Disposing
-        // the Process handle does not stop the script.
-        return process != null;
+            "");
     }
 
     /// <summary>

@@ -12,7 +12,8 @@ namespace Miroro.Launcher.Services;
 /// Mise à jour du lanceur sous Windows : un exécutable en cours d'exécution ne peut pas être
 /// remplacé par lui-même. L'utilitaire publié avec le lanceur (objet « updater » du manifeste)
 /// attend la fin de ce processus, vérifie le SHA-256 du nouveau fichier, remplace l'exécutable en
-/// gardant une sauvegarde, puis le relance.
+/// gardant une sauvegarde, puis le relance. Linux lit aussi le manifeste « win » : il suit ce chemin
+/// jusqu'au passage de main, que <see cref="LaunchCore"/> refuse hors Windows.
 /// </summary>
 internal sealed class WindowsLauncherSelfUpdater : LauncherSelfUpdaterBase
 {
@@ -38,6 +39,13 @@ internal sealed class WindowsLauncherSelfUpdater : LauncherSelfUpdaterBase
 
     protected override bool LaunchCore(LauncherSelfUpdateResult result)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // L'utilitaire publié est un programme Windows : ici le passage de main s'arrête à ses arguments.
+            Log("SELF UPDATE hand-over needs Windows, updater not started: " + string.Join(' ', BuildUpdaterArguments(result)));
+            return false;
+        }
+
         var startInfo = new ProcessStartInfo
         {
             FileName = GetUpdaterPath(),
@@ -70,7 +78,9 @@ internal sealed class WindowsLauncherSelfUpdater : LauncherSelfUpdaterBase
 
     protected override string? GetCurrentTargetPath()
     {
-        string executable = GetCurrentExecutablePath();
+        // Off Windows the process may be the "dotnet" host, so the target is the launcher beside
+        // this assembly; it is never replaced there (see LaunchCore).
+        string executable = OperatingSystem.IsWindows() ? GetCurrentExecutablePath() : Path.Combine(AppContext.BaseDirectory, MainExecutableName);
         if (executable.Length == 0 || !File.Exists(executable))
         {
             Log($"SELF UPDATE skipped: running executable not found: {executable}");

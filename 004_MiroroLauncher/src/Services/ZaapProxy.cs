@@ -248,7 +248,7 @@ public sealed class ZaapProxy : IDisposable
         _logs?.Launcher("ZAAP proxy local session open");
 
         // Returns null when no target is set, the session is cancelled, or the retry window has
-        // passed. Both callers hold gate while this runs. The target is re-read on each attempt,
+        // passed. Every caller holds gate while this runs. The target is re-read on each attempt,
         // so a SetTarget during retries takes effect.
         async Task<Upstream?> OpenUpstreamAsync()
         {
@@ -432,6 +432,22 @@ public sealed class ZaapProxy : IDisposable
         var localBuffer = new byte[16384];
         try
         {
+            // The server may speak first, so the tunnel opens as soon as the game connects.
+            await gate.WaitAsync(sessionCts.Token);
+            try
+            {
+                upstream = await OpenUpstreamAsync();
+            }
+            finally
+            {
+                gate.Release();
+            }
+
+            if (upstream is null)
+            {
+                sessionCts.Cancel();
+            }
+
             while (!sessionCts.IsCancellationRequested)
             {
                 var read = await localStream.ReadAsync(localBuffer, sessionCts.Token);

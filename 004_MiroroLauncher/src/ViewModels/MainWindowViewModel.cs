@@ -218,6 +218,8 @@ public partial class MainWindowViewModel : ObservableObject
     /// une erreur bloquante peu informative.
     /// </summary>
     private string? _launcherVersionObligatoire;
+    /// <summary>Linux : version publiée du lanceur « win » déjà essayée ; elle ne bloque plus (rien à appliquer ici).</summary>
+    private string? _versionLauncherNonApplicable;
     private bool _apiStatusKnown;
     private bool _loadingSettings;
     private TaskCompletionSource? _updateCompletion;
@@ -392,7 +394,8 @@ public partial class MainWindowViewModel : ObservableObject
     /// </summary>
     public string LoginStatusText =>
         IsReadyStatus(Status) ? string.Empty :
-        IsTechnicalLoginStatus(Status) ? T("login.error.unavailable") :
+        // The launcher's own website link (launcher.update.manual) is no technical text.
+        IsTechnicalLoginStatus(string.IsNullOrEmpty(_config.WebsiteUrl) ? Status : Status.Replace(_config.WebsiteUrl, "")) ? T("login.error.unavailable") :
         Status;
 
     public bool HasLoginStatusMessage => !string.IsNullOrWhiteSpace(LoginStatusText);
@@ -1128,7 +1131,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     private bool CanRepairClient()
         => CanPlay && !IsUpdateBusy && !IsLoginInProgress
-           && IsClientInstalled && IsClientRepairable && !_isClientMaintenanceInProgress;
+           && (IsClientInstalled || IsClientRepairable) && !_isClientMaintenanceInProgress;
 
     /// <summary>
     /// The rate limit blocks the primary action only while that action is the login. Other kinds,
@@ -1644,6 +1647,7 @@ public partial class MainWindowViewModel : ObservableObject
         ErrorPanelCloseText = T("error.panel.close");
         ErrorPanelLogsText = T("error.panel.logs");
         OnPropertyChanged(nameof(AccountsCountText));
+        OnPropertyChanged(nameof(WorldStatusText));
         DisconnectText = T("menu.disconnect");
         CloseText = T("common.close");
         TrayNotificationText = T("tray.minimized");
@@ -1747,6 +1751,8 @@ public partial class MainWindowViewModel : ObservableObject
     // Met l'installation en attente : le lanceur mis à jour est appliqué et relancé par un utilitaire externe.
     private void BloquerPourMiseAJourLauncher(string versionPubliee, bool essayerMaintenant = false)
     {
+        if (versionPubliee.Trim() == _versionLauncherNonApplicable)
+            return;
         // A blank published version becomes "?". The launcher still counts as blocked, and the
         // format string still has something to show.
         _launcherVersionObligatoire = string.IsNullOrWhiteSpace(versionPubliee) ? "?" : versionPubliee.Trim();
@@ -1832,6 +1838,14 @@ public partial class MainWindowViewModel : ObservableObject
         {
             _logs.Launcher("LAUNCHER UPDATE manual click failed: " + ex.GetType().Name + " " + ex.Message);
             Status = string.Format(T("launcher.update.manual"), _launcherVersionObligatoire, _config.WebsiteUrl);
+        }
+
+        if (OperatingSystem.IsLinux())
+        {
+            // Linux lit le manifeste win : l'utilitaire Windows n'y remplace rien, le lanceur reste utilisable.
+            _versionLauncherNonApplicable = _launcherVersionObligatoire;
+            _launcherVersionObligatoire = null;
+            _launcherUpdateBlocked = false;
         }
 
         UpdatePrimaryAction();

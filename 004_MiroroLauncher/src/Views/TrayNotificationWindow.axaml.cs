@@ -25,7 +25,7 @@ internal sealed class TrayNotificationWindow : Window
     {
         // Taille fixe : PositionNearNotificationArea lit Width et Height.
         Width = 300;
-        Height = 90;
+        Height = 110;
         Title = title;
         SystemDecorations = SystemDecorations.None;
         Topmost = true;

@@ -24,6 +24,8 @@ public static class HeadlessApp
 public sealed class LauncherHarness : IAsyncDisposable
 {
     public static readonly string RepoRoot = FindRepoRoot();
+    /// <summary>The sample client's Dofus.exe starts the game client stand-in of the repository named here.</summary>
+    static LauncherHarness() => Environment.SetEnvironmentVariable("MIRORO_REPO", RepoRoot);
     public TestFolder Dir { get; } = new();
     public string BaseUrl { get; private set; } = "";
     public string Cdn => Dir.Path("cdn");
@@ -41,6 +43,7 @@ public sealed class LauncherHarness : IAsyncDisposable
         File.Copy(Path.Combine(RepoRoot, "stubs", "accounts.json"), harness.Accounts);
         if (clientVersion > 0) await harness.PublishAsync(clientVersion);
         else Directory.CreateDirectory(harness.Cdn);
+        CopyFolder(Path.Combine(RepoRoot, "stubs", "pack-hd"), Path.Combine(harness.Cdn, "pack-hd"));
         harness.Game = new GameServer(0);
         harness._stub = Miroro.Stubs.Program.Build(harness.Cdn, 0, harness.Accounts, harness.Game.Port);
         await harness._stub.StartAsync();
@@ -49,14 +52,14 @@ public sealed class LauncherHarness : IAsyncDisposable
         return harness;
     }
 
-    /// <summary>Publishes stubs/sample-client (plus <paramref name="extraFiles"/>) as version <paramref name="version"/>.</summary>
-    public async Task PublishAsync(int version, IDictionary<string, string>? extraFiles = null)
+    /// <summary>Publishes stubs/sample-client (plus <paramref name="extraFiles"/>) as version <paramref name="version"/>; <paramref name="options"/> go to the publisher.</summary>
+    public async Task PublishAsync(int version, IDictionary<string, string>? extraFiles = null, params string[] options)
     {
         var app = Dir.Path("sample-v" + version);
         CopyFolder(Path.Combine(RepoRoot, "stubs", "sample-client"), app);
         foreach (var (path, text) in extraFiles ?? new Dictionary<string, string>()) Dir.Write(Path.Combine("sample-v" + version, path), text);
         var exit = await Miroro.Publisher.Program.Main(["build", "--app", app, "--out", Cdn, "--version", version.ToString(),
-            "--key", Path.Combine(RepoRoot, "stubs", "keys", "test-manifest.private.key"), "--website", "https://play.example/stand-in"]);
+            "--key", Path.Combine(RepoRoot, "stubs", "keys", "test-manifest.private.key"), "--website", "https://play.example/stand-in", .. options]);
         Assert.Equal(0, exit);
     }
 

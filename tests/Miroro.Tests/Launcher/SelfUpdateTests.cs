@@ -67,24 +67,56 @@ public class SelfUpdateTests
     }
 
     [Fact]
-    public async Task DownloadsANewerLauncherAndPreparesTheHandOver()
+    public async Task TheUpdaterSwapsInTheDownloadedLauncherWithTheProducedArguments()
     {
         using var dir = new TestFolder();
         var launcher = "MZ new launcher"u8.ToArray();
         using var cdn = new SignedCdn(launcher, launcher);
-        var target = dir.Write("app/Miroro Launcher.exe", "MZ old launcher");
-        var updater = new FixedTargetUpdater(NewConfig(dir, cdn.BaseUrl, cdn.PublicKey), target);
+        var updater = new WindowsLauncherSelfUpdater(NewConfig(dir, cdn.BaseUrl, cdn.PublicKey));
 
         var result = await updater.CheckAndPrepareAsync();
-
         Assert.True(result.UpdateRequired);
-        Assert.True(result.Obligatoire);
-        Assert.Equal("99.0", result.RemoteVersion);
-        Assert.Equal(target, result.TargetPath);
-        Assert.Equal(target + ".previous", result.BackupPath);
-        Assert.Equal(cdn.Sha256, result.Sha256);
-        Assert.Equal(launcher, File.ReadAllBytes(result.UpdatePath));
-        Assert.Equal(Path.Combine(dir.Path("Launcher Updates"), "launcher.update"), result.UpdatePath);
+        Assert.Equal(SignedCdn.Updater, File.ReadAllBytes(dir.Path("Launcher Updates", "Miroro.Launcher.Updater.exe")));
+
+        // Une copie tient lieu du lanceur en cours, et ce processus-ci ne se termine pas (--pid 0).
+        var target = dir.Write("app/Miroro Launcher.exe", "MZ old launcher");
+        result.TargetPath = target;
+        var args = updater.BuildUpdaterArguments(result).ToArray();
+        args[Array.IndexOf(args, "--pid") + 1] = "0";
+        var main = typeof(UpdateOptions).Assembly.GetType("Miroro.Launcher.Updater.Program")!
+            .GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+
+        Assert.Equal(0, (int)main.Invoke(null, [(string[])[.. args, "--no-relaunch"]])!);
+        Assert.Equal(launcher, File.ReadAllBytes(target));
+        Assert.False(File.Exists(result.UpdatePath));
+        Assert.Contains("Replacement success", File.ReadAllText(updater.LogPath));
+    }
+
+    [Fact]
+    public void MacScriptWaitsForTheLauncherThenSwapsTheBundleKeepingABackup()
+    {
+        using var dir = new TestFolder();
+        var result = new LauncherSelfUpdateResult
+        {
+            TargetPath = "/Applications/Miroro Launcher.app",
+            UpdatePath = dir.Path("Launcher Updates", "Miroro Launcher.app.zip.update"),
+            BackupPath = dir.Path("Launcher Updates", "Miroro Launcher.previous.app")
+        };
+
+        var script = new MacLauncherSelfUpdater(NewConfig(dir, "http://127.0.0.1:1/"))
+            .BuildApplyScript(result, "/u/staging/Joe's.app", "/u/staging").Split('\n');
+
+        Assert.Equal("#!/bin/sh", script[0]);
+        Assert.Equal("PID=" + Environment.ProcessId, script[1]);
+        Assert.Equal("while kill -0 \"$PID\" 2>/dev/null; do sleep 0.5; done", script[2]);
+        var backup = $"'{result.BackupPath}'";
+        var target = "'/Applications/Miroro Launcher.app'";
+        Assert.Equal(4, Array.FindIndex(script, l => l == "rm -rf " + backup));
+        Assert.StartsWith($"if mv {target} {backup} 2>>", script[5]);
+        Assert.StartsWith($"  if mv '/u/staging/Joe'\\''s.app' {target} 2>>", script[6]);
+        Assert.Equal("    xattr -dr com.apple.quarantine " + target + " 2>/dev/null", script[7]);
+        Assert.StartsWith($"    mv {backup} {target} 2>>", script[12]);
+        Assert.Equal(["rm -f " + $"'{result.UpdatePath}'", "rm -rf '/u/staging'", "open " + target, ""], script[^4..]);
     }
 
     [Fact]
@@ -135,7 +167,7 @@ public class SelfUpdateTests
 
     /// <summary>
     /// CDN sur 127.0.0.1 : manifeste "win" signé annonçant le lanceur 99.0 (empreinte de
-    /// <c>announced</c>) et l'objet servi avec les octets <c>served</c>.
+    /// <c>announced</c>) avec son utilitaire, et l'objet servi avec les octets <c>served</c>.
     /// </summary>
     sealed class SignedCdn : IDisposable
     {
@@ -145,12 +177,14 @@ public class SelfUpdateTests
         public string BaseUrl { get; }
         public string PublicKey { get; }
         public string Sha256 { get; }
+        public static readonly byte[] Updater = "MZ updater"u8.ToArray();
 
         public SignedCdn(byte[] announced, byte[] served)
         {
             using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
             PublicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
             Sha256 = Hashing.ToHex(SHA256.HashData(announced));
+            var updaterSha = Hashing.ToHex(SHA256.HashData(Updater));
             var manifest = new Manifest
             {
                 Platform = "win",
@@ -162,7 +196,8 @@ public class SelfUpdateTests
                     FileName = "Miroro Launcher.exe",
                     Size = announced.Length,
                     Sha256 = Sha256,
-                    Object = Sha256
+                    Object = Sha256,
+                    Updater = new ManifestLauncherUpdater { Size = Updater.Length, Sha256 = updaterSha, Object = updaterSha }
                 }
             };
             var bytes = manifest.ToJsonBytes();
@@ -170,6 +205,7 @@ public class SelfUpdateTests
             _files["/manifest.win.json.sig"] = System.Text.Encoding.ASCII.GetBytes(
                 ManifestSigning.Sign(bytes, Convert.ToBase64String(key.ExportPkcs8PrivateKey())));
             _files[$"/objects/{Sha256[..2]}/{Sha256}"] = served;
+            _files[$"/objects/{updaterSha[..2]}/{updaterSha}"] = Updater;
 
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
