@@ -105,7 +105,7 @@ public class LauncherClientTests
         File.WriteAllText(Path.Combine(harness.ClientFolder, "Mods", "MiroroMod.dll"), "damaged");
         var vm = await SignedInAsync(harness);
 
-        Assert.True(vm.RepairClientCommand.CanExecute(null));
+        await LauncherHarness.Until(() => vm.RepairClientCommand.CanExecute(null), "repair available");
         await vm.RepairClientCommand.ExecuteAsync(null);
 
         Assert.Equal(T("update.repair.done"), vm.UpdateDetails);
@@ -113,6 +113,7 @@ public class LauncherClientTests
             Assert.Equal(File.ReadAllBytes(Path.Combine(LauncherHarness.RepoRoot, "stubs", "sample-client", file)),
                 File.ReadAllBytes(Path.Combine(harness.ClientFolder, file)));
 
+        if (OperatingSystem.IsWindows()) return; // the game's AppData is redirected below through XDG_CONFIG_HOME only
         var appData = harness.Dir.Path("appdata");
         Directory.CreateDirectory(Path.Combine(appData, "Dofus"));
         Directory.CreateDirectory(Path.Combine(appData, "Other"));
