@@ -108,7 +108,7 @@ public class LauncherClientTests
         await LauncherHarness.Until(() => vm.RepairClientCommand.CanExecute(null), "repair available");
         await vm.RepairClientCommand.ExecuteAsync(null);
 
-        Assert.Equal(T("update.repair.done"), vm.UpdateDetails);
+        await LauncherHarness.Until(() => vm.UpdateDetails == T("update.repair.done"), "repair done");
         foreach (var file in new[] { "Data/world.dat", "MelonLoader/MelonLoader.dll", "Mods/MiroroMod.dll" })
             Assert.Equal(File.ReadAllBytes(Path.Combine(LauncherHarness.RepoRoot, "stubs", "sample-client", file)),
                 File.ReadAllBytes(Path.Combine(harness.ClientFolder, file)));
