@@ -4220,6 +4220,7 @@ public partial class MainWindowViewModel : ObservableObject
         Dispatcher.UIThread.Post(() =>
         {
             _logs.Launcher("PLAY game closed account=" + lancement.Username);
+            Status = string.Format(T("launchlog.exited"), lancement.Username);
             _relancesSansMod = 0;
             OnPropertyChanged(nameof(HasRunningClient));
             UpdatePrimaryAction();

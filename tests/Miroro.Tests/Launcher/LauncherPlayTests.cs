@@ -81,7 +81,7 @@ public class LauncherPlayTests
         await Task.Delay(GameLauncher.EarlyExitWindow);
         Process.GetProcessById(pid).Kill();
         await LauncherHarness.Until(() => !vm.HasRunningClient && vm.IsPrimaryActionEnabled, "play offered after the game closed");
-        Assert.Equal(T("status.clientLaunched"), vm.Status);
+        Assert.Equal(string.Format(T("launchlog.exited"), "joueur"), vm.Status);
         Assert.Contains("PLAY game closed account=joueur", File.ReadAllText(harness.Dir.Path("install", "logs", "launcher.log")));
 
         File.WriteAllText(Path.Combine(harness.ClientFolder, "exit-at-once"), "");
