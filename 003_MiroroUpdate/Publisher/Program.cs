@@ -86,7 +86,7 @@ public static class Program
                     return 2;
             }
         }
-        catch (Exception ex) when (ex is ArgumentException or IOException or InvalidOperationException or FormatException or CryptographicException)
+        catch (Exception ex) when (ex is ArgumentException or IOException or InvalidDataException or InvalidOperationException or FormatException or CryptographicException)
         {
             Console.Error.WriteLine("ERREUR : " + ex.Message);
             return 1;

@@ -38,6 +38,10 @@ public sealed class ManifestClient
     {
         var url = _baseUrl + FileName;
         var cached = ReadCache();
+        // A cached copy that no longer passes the signature (key changed) is not offered to the CDN,
+        // or its 304 would keep confirming a copy that is refused.
+        if (cached is not null && RequiresSignature && !ManifestSigning.Verify(cached.Body, cached.Signature ?? "", _publicKey))
+            cached = null;
         byte[] body;
         string? signature = null;
         string? etag = null;
@@ -76,8 +80,7 @@ public sealed class ManifestClient
         }
 
         // Même en 304, la copie en cache est revérifiée : le dossier de cache n'est pas une source sûre.
-        if (RequiresSignature && (signature is null || !ManifestSigning.Verify(body, signature.Trim(), _publicKey)))
-            throw new UpdateException(UpdateErrorKind.ManifestSignatureInvalid, "Signature du manifeste invalide pour la cle publique configuree.", null, url);
+        if (RequiresSignature) ManifestSigning.EnsureTrusted(body, signature ?? "", _publicKey);
 
         Manifest manifest;
         try

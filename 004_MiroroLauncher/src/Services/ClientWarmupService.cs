@@ -96,7 +96,7 @@ public sealed class ClientWarmupService
                 cancellationToken.ThrowIfCancellationRequested();
                 if (bytes + file.Length > ByteBudget)
                 {
-                    break;
+                    continue;
                 }
 
                 try

@@ -312,6 +312,7 @@ public sealed class GameLauncher
         Log($"GAME_EXIT account={context.Username} pid={context.ProcessId} code={exitCode} lifetimeSeconds={lifetime.TotalSeconds:F0} early={early}");
         Readable("launchlog.exited", context.Username);
         context.Process = null;
+        process.Dispose();
         try
         {
             (early ? ClientExitedEarly : ClientExited)?.Invoke(context);

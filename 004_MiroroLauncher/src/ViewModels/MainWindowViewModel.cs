@@ -2231,7 +2231,7 @@ public partial class MainWindowViewModel : ObservableObject
         var state = T("discord.state.login");
         var details = T("discord.details.launcher");
 
-        if (IsLaunchingGame)
+        if (IsLaunchingGame || HasRunningClient)
         {
             state = T("discord.state.inGame");
             details = T("discord.details.inGame");
@@ -4081,7 +4081,7 @@ public partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(HasRunningClient));
         if (lance)
         {
-            _discordPresence.SetState(T("discord.state.inGame"), T("discord.details.inGame"));
+            UpdateDiscordPresenceFromState();
         }
     }
 
@@ -4167,7 +4167,7 @@ public partial class MainWindowViewModel : ObservableObject
             return false;
         }
 
-        switch (_clientConfigResponder.Start())
+        switch (await Task.Run(_clientConfigResponder.Start))
         {
             case ClientConfigResponderResult.PortHeld:
                 Status = T("status.localServerOnConfigPort");
