@@ -18,6 +18,7 @@ internal static class Program
 
         Directory.CreateDirectory(options.UpdatesDirectory);
         Log(options, "Updater started");
+        var replaced = false;
 
         try
         {
@@ -30,6 +31,7 @@ internal static class Program
             }
 
             var result = ReplaceLauncher(options);
+            replaced = result.Success;
             // After a failed replace the target can be missing while the backup still holds the
             // previous launcher, so the backup is started instead.
             var relaunch = File.Exists(options.TargetPath) ? options.TargetPath : options.BackupPath;
@@ -56,20 +58,28 @@ internal static class Program
         {
             Log(options, $"Updater fatal error: {exception}");
             // An exception outside the retry loop can leave the target half-swapped, so the backup
-            // is restored before the relaunch.
-            TryRestoreBackup(options);
-            Cleanup(options, false);
+            // is restored before the relaunch. A launcher already swapped in stays: only its
+            // start failed.
+            if (!replaced) TryRestoreBackup(options);
+            Cleanup(options, replaced);
             var relaunch = File.Exists(options.TargetPath) ? options.TargetPath : options.BackupPath;
             if (!options.NoRelaunch && File.Exists(relaunch))
             {
-                Process.Start(new ProcessStartInfo
+                try
                 {
-                    FileName = relaunch,
-                    WorkingDirectory = Path.GetDirectoryName(relaunch) ?? AppContext.BaseDirectory,
-                    UseShellExecute = true
-                });
+                    Process.Start(new ProcessStartInfo
+                    {
+                        FileName = relaunch,
+                        WorkingDirectory = Path.GetDirectoryName(relaunch) ?? AppContext.BaseDirectory,
+                        UseShellExecute = true
+                    });
+                }
+                catch (Exception relaunchError)
+                {
+                    Log(options, $"Relaunch failed: {relaunchError.Message}");
+                }
             }
-            return 1;
+            return replaced ? 0 : 1;
         }
     }
 

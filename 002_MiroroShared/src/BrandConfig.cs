@@ -11,11 +11,10 @@ public sealed class BrandConfig
     public string WebsiteUrl { get; set; } = "https://play.example";
 
     // Compatibilité avec les anciens launcher.config.json.
-    [System.Text.Json.Serialization.JsonIgnore]
     public string DiscordUrl
     {
-        // Alias of DiscordInviteUrl: both names read and write the same value. JsonIgnore keeps
-        // this alias out of the JSON.
+        // Alias of DiscordInviteUrl: both names read and write the same value, so an old file
+        // that sets only this key still gives the invite URL.
         get => DiscordInviteUrl;
         set => DiscordInviteUrl = value;
     }

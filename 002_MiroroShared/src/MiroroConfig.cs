@@ -169,12 +169,12 @@ public class MiroroConfig
         if (File.Exists(path))
             try
             {
-                // Only the base type is read from the file. The source-generated context gives it
-                // a typed deserializer.
+                // The base type uses the source-generated context; a derived type is read with the
+                // same options through reflection.
                 MiroroConfig? loaded = typeof(T) == typeof(MiroroConfig)
                     ? JsonSerializer.Deserialize(File.ReadAllText(path),
                         MiroroConfigJsonContext.Default.MiroroConfig)
-                    : new T();
+                    : JsonSerializer.Deserialize<T>(File.ReadAllText(path), JsonOptions());
 
                 result = loaded as T ?? new T();
             }

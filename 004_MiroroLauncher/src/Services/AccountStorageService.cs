@@ -22,6 +22,8 @@ public sealed class AccountStorageService
     private readonly string _folder;
     private readonly string _file;
     private readonly string _logFile;
+    // Set while the file on disk could not be read, so Save does not write an empty state over it.
+    private bool _unreadFile;
 
     public AccountStorageService(LauncherConfig config)
     {
@@ -41,11 +43,14 @@ public sealed class AccountStorageService
         try
         {
             json = File.ReadAllText(_file);
+            _unreadFile = false;
         }
         catch (Exception ex)
         {
-            // A read failure is only logged. Unlike a JSON error, it does not quarantine the file.
+            // A read failure is logged and the file is left as it is: unlike a JSON error, it is not
+            // quarantined, and no save replaces it until a later load reads it.
             LogFiles.Append(_logFile, $"ACCOUNTS read failed errorType={ex.GetType().Name}");
+            _unreadFile = true;
             return new LauncherState();
         }
 
@@ -113,6 +118,11 @@ public sealed class AccountStorageService
     /// </summary>
     public void Save(LauncherState state)
     {
+        if (_unreadFile)
+        {
+            LogFiles.Append(_logFile, "ACCOUNTS save skipped: the accounts file could not be read");
+            return;
+        }
         try
         {
             Directory.CreateDirectory(_folder);

@@ -214,9 +214,9 @@ public sealed class AuthService
         }
     }
 
-    public const string RouteHeartbeat = "/launcher/heartbeat";
-    public const string RouteGameToken = "/launcher/game-token";
-    public const string RouteLogout = "/launcher/logout";
+    public const string RouteHeartbeat = "launcher/heartbeat";
+    public const string RouteGameToken = "launcher/game-token";
+    public const string RouteLogout = "launcher/logout";
 
     public Task<SessionReply> HeartbeatAsync(string sessionToken, CancellationToken cancellationToken = default) =>
         PostSessionAsync(RouteHeartbeat, sessionToken, cancellationToken);
@@ -245,7 +245,8 @@ public sealed class AuthService
             request.Content = new StringContent(signatureBody,
                 System.Text.Encoding.UTF8, "application/json");
 
-            LauncherRequestSigner.Sign(request, route,
+            // The signed path is the one sent: the route joined to the API base path.
+            LauncherRequestSigner.Sign(request, new Uri(_http.BaseAddress!, route).AbsolutePath,
                 System.Text.Encoding.UTF8.GetBytes(signatureBody),
                 _config.Network.LauncherApiKey, _config.Brand.LauncherVersion);
 

@@ -363,7 +363,9 @@ public sealed class ClientUpdateService : IDisposable
             }
 
             // The state is loaded again after the sweep. The repair count, including the -1 skip,
-            // is not used: true only means no exception was thrown.
+            // is not used: true only means no exception was thrown. The progress counters start
+            // again for this run, as for a check or an install.
+            _progress.BeginRun();
             await ReparerFichiersDuModAsync(manifest, dossier, InstallState.TryLoad(dossier), _http,
                 _config.ClientUpdateBaseUrl,
                 new InstallerOptions

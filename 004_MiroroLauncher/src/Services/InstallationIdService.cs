@@ -24,7 +24,12 @@ public static class InstallationIdService
                     if (IsValid(existing)) return existing;
                 }
             }
-            catch { }
+            catch
+            {
+                // An unreadable file keeps its ID for later starts: this start uses a fresh one
+                // without writing it.
+                return Guid.NewGuid().ToString("N");
+            }
 
             var id = Guid.NewGuid().ToString("N");
             try

@@ -283,6 +283,8 @@ public sealed class LauncherSessionService : IDisposable
 
     private void Lose(string username, string token, string reason)
     {
+        // Sessions are stored under the trimmed name.
+        username = username.Trim();
         lock (_sync)
         {
             // Relis à l'identique : ne pas écraser une session plus récente (re-login) acquise

@@ -2412,6 +2412,11 @@ public partial class MainWindowViewModel : ObservableObject
                     UseShellExecute = false
                 });
             }
+            else
+            {
+                // No fallback beyond the shell here: the URL goes to the status below.
+                throw new PlatformNotSupportedException();
+            }
 
             _logs.Launcher("LINK open ok (repli) " + url);
         }

@@ -150,6 +150,7 @@ public partial class MainWindow : Window
         {
             _wiredViewModel.PropertyChanged -= ViewModel_OnPropertyChanged;
             _wiredViewModel.AccountEditorFocusRequested -= FocusAccountEditor;
+            _wiredViewModel.BrowseClientFolderRequested -= BrowseClientFolderAsync;
         }
         if (DataContext is not MainWindowViewModel viewModel)
         {
@@ -699,11 +700,13 @@ public partial class MainWindow : Window
             {
                 _loginButton.PointerEntered += (_, _) => ApplyPrimaryButtonState(_loginButton, "hover");
                 _loginButton.PointerExited += (_, _) => ApplyPrimaryButtonState(_loginButton, "normal");
-                // Pressed replaces the hover colours for as long as the pointer is held down.
-                _loginButton.PointerPressed += (_, _) => ApplyPrimaryButtonState(_loginButton, "pressed");
+                // Pressed replaces the hover colours for as long as the pointer is held down. The
+                // button marks its own press and release handled, so these handlers ask for handled
+                // events too.
+                _loginButton.AddHandler(PointerPressedEvent, (_, _) => ApplyPrimaryButtonState(_loginButton, "pressed"), handledEventsToo: true);
                 // A release outside the button goes back to normal rather than hover, so the
                 // button is not left highlighted after the pointer has moved away.
-                _loginButton.PointerReleased += (_, _) => ApplyPrimaryButtonState(_loginButton, _loginButton.IsPointerOver ? "hover" : "normal");
+                _loginButton.AddHandler(PointerReleasedEvent, (_, _) => ApplyPrimaryButtonState(_loginButton, _loginButton.IsPointerOver ? "hover" : "normal"), handledEventsToo: true);
                 _loginButton.GotFocus += (_, _) => ApplyPrimaryButtonState(_loginButton, "focus");
                 // Leaving focus goes back to hover or normal depending on where the pointer is
                 // now, not on the state before focus.
@@ -719,8 +722,8 @@ public partial class MainWindow : Window
                 // link colour set.
                 _createAccountButton.PointerEntered += (_, _) => ApplyLinkButtonState(_createAccountButton, "hover");
                 _createAccountButton.PointerExited += (_, _) => ApplyLinkButtonState(_createAccountButton, "normal");
-                _createAccountButton.PointerPressed += (_, _) => ApplyLinkButtonState(_createAccountButton, "pressed");
-                _createAccountButton.PointerReleased += (_, _) => ApplyLinkButtonState(_createAccountButton, _createAccountButton.IsPointerOver ? "hover" : "normal");
+                _createAccountButton.AddHandler(PointerPressedEvent, (_, _) => ApplyLinkButtonState(_createAccountButton, "pressed"), handledEventsToo: true);
+                _createAccountButton.AddHandler(PointerReleasedEvent, (_, _) => ApplyLinkButtonState(_createAccountButton, _createAccountButton.IsPointerOver ? "hover" : "normal"), handledEventsToo: true);
                 _createAccountButton.GotFocus += (_, _) => ApplyLinkButtonState(_createAccountButton, "focus");
                 _createAccountButton.LostFocus += (_, _) => ApplyLinkButtonState(_createAccountButton, _createAccountButton.IsPointerOver ? "hover" : "normal");
                 ApplyLinkButtonState(_createAccountButton, "normal");
@@ -730,8 +733,8 @@ public partial class MainWindow : Window
             {
                 _forgotPasswordButton.PointerEntered += (_, _) => ApplyLinkButtonState(_forgotPasswordButton, "hover");
                 _forgotPasswordButton.PointerExited += (_, _) => ApplyLinkButtonState(_forgotPasswordButton, "normal");
-                _forgotPasswordButton.PointerPressed += (_, _) => ApplyLinkButtonState(_forgotPasswordButton, "pressed");
-                _forgotPasswordButton.PointerReleased += (_, _) => ApplyLinkButtonState(_forgotPasswordButton, _forgotPasswordButton.IsPointerOver ? "hover" : "normal");
+                _forgotPasswordButton.AddHandler(PointerPressedEvent, (_, _) => ApplyLinkButtonState(_forgotPasswordButton, "pressed"), handledEventsToo: true);
+                _forgotPasswordButton.AddHandler(PointerReleasedEvent, (_, _) => ApplyLinkButtonState(_forgotPasswordButton, _forgotPasswordButton.IsPointerOver ? "hover" : "normal"), handledEventsToo: true);
                 _forgotPasswordButton.GotFocus += (_, _) => ApplyLinkButtonState(_forgotPasswordButton, "focus");
                 _forgotPasswordButton.LostFocus += (_, _) => ApplyLinkButtonState(_forgotPasswordButton, _forgotPasswordButton.IsPointerOver ? "hover" : "normal");
                 ApplyLinkButtonState(_forgotPasswordButton, "normal");

@@ -42,6 +42,23 @@ public class ServicesPasswordTests : IDisposable
     }
 
     [Fact]
+    public void AccountsFileLockedDuringALoadIsNotOverwrittenByTheNextSave()
+    {
+        var config = LauncherConfig.Load();
+        config.Paths.InstallRoot = _folder.Root;
+        config.Paths.LogsPath = _folder.Path("logs");
+        var storage = new AccountStorageService(config);
+        storage.Upsert(storage.Load(), "alice", "pw-alice", rememberPassword: true);
+
+        LauncherState state;
+        using (new FileStream(_folder.Path("config", "accounts.server.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            state = storage.Load();
+        storage.Upsert(state, "bob", "pw-bob", rememberPassword: true);
+
+        Assert.Equal(["alice"], new AccountStorageService(config).Load().Accounts.Select(a => a.Username));
+    }
+
+    [Fact]
     public void TamperedValueIsRefused()
     {
         var stored = PasswordProtector.Protect("hunter2");
@@ -109,6 +126,42 @@ public class ServicesRequestSignerTests
             second.Headers.GetValues(LauncherRequestSigner.NonceHeader).Single());
         Assert.Equal("1.2.3", first.Headers.GetValues(LauncherRequestSigner.VersionHeader).Single());
         Assert.True(long.TryParse(first.Headers.GetValues(LauncherRequestSigner.TimestampHeader).Single(), out _));
+    }
+}
+
+/// <summary>Appels de session vers l'API.</summary>
+public class ServicesSessionCallTests
+{
+    sealed class Recorder : HttpMessageHandler
+    {
+        public readonly List<(HttpRequestMessage Request, byte[] Body)> Sent = new();
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Sent.Add((request, await request.Content!.ReadAsByteArrayAsync(cancellationToken)));
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{\"success\":true}") };
+        }
+    }
+
+    static string Header(HttpRequestMessage request, string name) => request.Headers.GetValues(name).Single();
+
+    [Fact]
+    public async Task SessionCallKeepsTheApiBasePathAndSignsThePathItSends()
+    {
+        var config = LauncherConfig.Load();
+        config.ApiBaseUrl = "https://api.play.example/v2";
+        var recorder = new Recorder();
+        var auth = new AuthService(config, handler: recorder, macProvider: () => "", installation: "installation-test");
+
+        Assert.True((await auth.HeartbeatAsync("jeton")).Success);
+
+        var (request, body) = recorder.Sent.Single();
+        Assert.Equal("/v2/launcher/heartbeat", request.RequestUri!.AbsolutePath);
+        using var expected = new HttpRequestMessage(HttpMethod.Post, request.RequestUri);
+        LauncherRequestSigner.Sign(expected, "/v2/launcher/heartbeat", body, config.Network.LauncherApiKey, config.Brand.LauncherVersion,
+            DateTimeOffset.FromUnixTimeSeconds(long.Parse(Header(request, LauncherRequestSigner.TimestampHeader))),
+            Header(request, LauncherRequestSigner.NonceHeader));
+        Assert.Equal(Header(expected, LauncherRequestSigner.SignatureHeader), Header(request, LauncherRequestSigner.SignatureHeader));
     }
 }
 
