@@ -136,7 +136,7 @@ public partial class MainWindowViewModel : ObservableObject
     private bool allowMultipleClientsSetting;
 
     /// <summary>
-    /// Résolution de textures sélectionnée par l'utilisateur (Standard 640x480, Haute 1280x960) - Phase 2 HD.
+    /// Résolution de textures sélectionnée par l'utilisateur (Standard 640x480, Haute 1280x960).
     /// <c>[ObservableProperty]</c> assure un re-rendu sûr du SelectionChanged de l'UI quel que soit le
     /// chemin de mutation.
     /// </summary>
@@ -213,7 +213,7 @@ public partial class MainWindowViewModel : ObservableObject
     private bool _launcherUpdateBlocked;
     /// <summary>
     /// Version figée du launcher lors du dernier check ayant bloqué sur une mise à jour obligatoire.
-    /// Sert à proposer une "remontée automatique" (Phase 13 audit série 2) quand la version
+    /// Sert à proposer une "remontée automatique" quand la version
     /// s'aligne au fil des checks : la carte de confirmation devient obsolète et basculerait sur
     /// une erreur bloquante peu informative.
     /// </summary>
