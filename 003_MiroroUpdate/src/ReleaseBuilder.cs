@@ -95,7 +95,7 @@ public static class ReleaseBuilder
         }
 
         progress.Stage(UpdateStage.Finalization);
-        var placements = new Dictionary<string, (string PackSha256, long Offset)>(StringComparer.OrdinalIgnoreCase);
+        var placements = new Dictionary<string, (string PackKey, long Offset)>(StringComparer.OrdinalIgnoreCase);
         var newPacks = new Dictionary<string, (string Sha256, long Size)>(StringComparer.Ordinal);
         var chunksReused = 0;
         var chunksTotal = 0;
@@ -369,7 +369,7 @@ public static class ReleaseBuilder
         public string Sha256 { get; set; } = "";
         public string[] ChunkSha256 { get; set; } = Array.Empty<string>();
         /// <summary>(pack key 'new:' temporaire | sha du paquet publié) + offset, dans l'ordre des blocs.</summary>
-        public List<(string PackSha256, long Offset)> Placements { get; } = new();
+        public List<(string PackKey, long Offset)> Placements { get; } = new();
     }
 
     private readonly record struct PreviousChunk(string PackSha256, long PackSize, long Offset);
