@@ -1,12 +1,8 @@
 using System;
-using Miroro.Update;
 using Avalonia;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Controls;
-using Avalonia.Controls.Notifications;
-using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 
 namespace Miroro.Launcher.Views;
