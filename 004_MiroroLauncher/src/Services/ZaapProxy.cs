@@ -279,10 +279,9 @@ public sealed class ZaapProxy : IDisposable
                     await candidate.Client.ConnectAsync(host, port, dialCts.Token);
                     candidate.Client.NoDelay = true;
                     candidate.Stream = candidate.Client.GetStream();
-                    var current = candidate;
                     // The pump starts before the caller writes anything. On its first data it
                     // waits for gate, which the caller still holds.
-                    candidate.Pump = Task.Run(() => PumpServerToGameAsync(current));
+                    candidate.Pump = Task.Run(() => PumpServerToGameAsync(candidate));
                     _logs?.Launcher($"ZAAP proxy session open -> {host}:{port}{(reopened > 0 ? $" (reopened {reopened})" : "")}");
                     reopened++;
                     return candidate;
