@@ -30,7 +30,7 @@ public sealed class ClientUpdateService : IDisposable
     private readonly LauncherConfig _config;
     private readonly HttpDownloader _http;
     private readonly ManifestClient _manifests;
-    public Miroro.Launcher.Models.RemoteClientInfo? LastClientConfig { get; private set; }
+    public RemoteClientInfo? LastClientConfig { get; private set; }
 
     public Manifest? LastManifest { get; private set; }
     public event Action<string>? StatusChanged;
@@ -84,8 +84,8 @@ public sealed class ClientUpdateService : IDisposable
         // The local version counts only when it parses as a positive integer and the state is
         // Installed. Anything else, such as an unreadable version.info, resets it to 0 and gives
         // NeedInstall.
-        var localVersionFile = int.TryParse(GetInstalledClientVersion(), out var localVersionValue) && localVersionValue > 0;
-        var hasLocal = state == ClientInstallationState.Installed && localVersionFile;
+        var localVersionValid = int.TryParse(GetInstalledClientVersion(), out var localVersionValue) && localVersionValue > 0;
+        var hasLocal = state == ClientInstallationState.Installed && localVersionValid;
         if (!hasLocal)
         {
             localVersionValue = 0;

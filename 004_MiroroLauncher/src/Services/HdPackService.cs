@@ -147,7 +147,7 @@ public sealed class HdPackService
     {
         // Null entries, unknown ids and 1x are dropped, so only downloadable packs remain.
         var packs = (manifest.Packs ?? []).Where(p => p is not null && p.Files is not null && IsKnown(p.Id) && p.Id != Standard).ToList();
-        if (packs.Count == 0 && manifest.Files is { Count: > 0 } legacy)
+        if (packs.Count == 0 && manifest.Files is { Count: > 0 })
         {
             packs.Add(new PackEntry { Id = "2x", Name = manifest.Name, Files = manifest.Files });
         }
