@@ -78,13 +78,13 @@ public sealed class ClientConnectionConfigService
     {
         // Absolue ET protocole HTTP(S) uniquement (éviter mailto:, file:, javascript:…
         // produit par une API compromise ou mal configurée).
-        if (!Uri.TryCreate(apiBaseUrl?.Trim(), UriKind.Absolute, out var u)
-            || (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps))
+        if (!Uri.TryCreate(apiBaseUrl?.Trim(), UriKind.Absolute, out var uri)
+            || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
         {
             return null;
         }
 
-        string origin = u.GetLeftPart(UriPartial.Authority);
+        string origin = uri.GetLeftPart(UriPartial.Authority);
         return origin + "/cinematiques/";
     }
 

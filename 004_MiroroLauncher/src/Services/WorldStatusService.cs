@@ -79,7 +79,7 @@ public sealed class WorldStatusService
     /// Offline ou Starting si l'API le dit ; sinon Offline quand la référence réseau passe,
     /// AuthUnreachable quand elle échoue. Ne lève jamais.
     /// </summary>
-    public async Task<WorldStatusKind> GetStatusAsync(Task localHostTask)
+    public async Task<WorldStatusKind> GetStatusAsync(Task networkReferenceTask)
     {
         var authTask = CanConnectAsync(_config.Network.AuthServerHost, _config.Network.AuthServerPort);
         var apiTask = ReadApiStatusAsync();
@@ -96,15 +96,15 @@ public sealed class WorldStatusService
             return api.Value;
         }
 
-        return await NetworkReferenceAsync(localHostTask) ? WorldStatusKind.Offline : WorldStatusKind.AuthUnreachable;
+        return await NetworkReferenceAsync(networkReferenceTask) ? WorldStatusKind.Offline : WorldStatusKind.AuthUnreachable;
     }
 
-    private static async Task<bool> NetworkReferenceAsync(Task localHostTask)
+    private static async Task<bool> NetworkReferenceAsync(Task networkReferenceTask)
     {
         try
         {
-            await localHostTask;
-            return localHostTask is not Task<bool> result || result.Result;
+            await networkReferenceTask;
+            return networkReferenceTask is not Task<bool> result || result.Result;
         }
         catch
         {
