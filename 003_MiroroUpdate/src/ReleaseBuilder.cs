@@ -259,7 +259,7 @@ public static class ReleaseBuilder
         // Skipped in dry run because the packs there are placeholders.
         if (!options.DryRun) manifest.Validate();
         var manifestPath = Path.Combine(options.OutputRoot, Manifest.FileNameFor(options.Platform));
-        var signaturePath = (string?)null;
+        string? signaturePath = null;
         if (!options.DryRun)
         {
             var manifestBytes = manifest.ToJsonBytes();

@@ -269,7 +269,7 @@ public static class ManifestStore
             return new List<string>();
         // The pattern excludes the ".json.sig" companions. Ordering uses the write time that
         // ArchiveCurrent resets at archiving, so it follows archive order, not version number.
-        return Directory.EnumerateFiles(historyDirectory, "manifest." + platform + ".v*.json", System.IO.SearchOption.TopDirectoryOnly)
+        return Directory.EnumerateFiles(historyDirectory, "manifest." + platform + ".v*.json", SearchOption.TopDirectoryOnly)
             .OrderByDescending(f => File.GetLastWriteTimeUtc(f))
             .ToList();
     }
@@ -473,7 +473,7 @@ public static class ManifestStore
         // WriteAtomicPair leaves its temp files beside the manifests at the top level of cdnRoot.
         if (Directory.Exists(cdnRoot))
         {
-            foreach (string file in Directory.EnumerateFiles(cdnRoot, "*.tmp", System.IO.SearchOption.TopDirectoryOnly))
+            foreach (string file in Directory.EnumerateFiles(cdnRoot, "*.tmp", SearchOption.TopDirectoryOnly))
             {
                 // Only temp files older than recentGrace are listed, so a write still in progress
                 // is left out.
@@ -484,7 +484,7 @@ public static class ManifestStore
 
         if (!Directory.Exists(objectsRoot)) return report;
 
-        foreach (string file in Directory.EnumerateFiles(objectsRoot, "*", System.IO.SearchOption.AllDirectories))
+        foreach (string file in Directory.EnumerateFiles(objectsRoot, "*", SearchOption.AllDirectories))
         {
             string name = Path.GetFileName(file);
             var info = new FileInfo(file);
