@@ -446,9 +446,9 @@ public partial class MainWindow : Window
             viewModel.SelectSavedLoginAccountCommand.Execute(profile);
         }
         // The picker closes whether or not a selection happened.
-        if (this.FindControl<ToggleButton>("SavedLoginPickerButton") is { } popup)
+        if (this.FindControl<ToggleButton>("SavedLoginPickerButton") is { } pickerButton)
         {
-            popup.IsChecked = false;
+            pickerButton.IsChecked = false;
         }
         // Le champ mot de passe est focalise des le choix du compte, pour
         // que la frappe aille dans le bon champ.
@@ -464,9 +464,9 @@ public partial class MainWindow : Window
         {
             viewModel.RemoveSavedLoginAccountCommand.Execute(profile);
         }
-        if (this.FindControl<ToggleButton>("SavedLoginPickerButton") is { } popup)
+        if (this.FindControl<ToggleButton>("SavedLoginPickerButton") is { } pickerButton)
         {
-            popup.IsChecked = false;
+            pickerButton.IsChecked = false;
         }
         e.Handled = true;
     }

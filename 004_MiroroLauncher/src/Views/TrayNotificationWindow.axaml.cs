@@ -65,13 +65,13 @@ internal sealed class TrayNotificationWindow : Window
     {
         // Sans ecran principal declare (certains serveurs X), l'ecran de la fenetre sert.
         var ecran = Screens.Primary ?? Screens.ScreenFromWindow(this);
-        var screen = ecran?.WorkingArea;
-        if (screen is null) return;
+        var workingArea = ecran?.WorkingArea;
+        if (workingArea is null) return;
         // Keeps an 18 px margin from the working area's bottom-right corner; right 1920 and width
         // 300 give x 1602.
         // Width et Height sont en pixels independants, la zone de travail en pixels physiques.
         var scaling = ecran!.Scaling;
-        Position = new Avalonia.PixelPoint(screen.Value.Right - (int)(Width * scaling) - 18, screen.Value.Bottom - (int)(Height * scaling) - 18);
+        Position = new Avalonia.PixelPoint(workingArea.Value.Right - (int)(Width * scaling) - 18, workingArea.Value.Bottom - (int)(Height * scaling) - 18);
     }
     private void OnPointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
     {
