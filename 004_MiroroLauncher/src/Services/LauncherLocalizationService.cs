@@ -999,9 +999,9 @@ public sealed class LauncherLocalizationService
     /// </summary>
     public string Translate(string code, string key)
     {
-        // Normalizing first guarantees that Resources[c] on the next line finds a table, so an
+        // Normalizing first guarantees that Resources[language] on the next line finds a table, so an
         // unknown code such as "de" gives French text instead of throwing.
-        string c = Normalize(code);
+        string language = Normalize(code);
         // The lookup runs in three steps: the chosen language, then French, then the key itself.
         // This method never throws for an unknown key; a null key throws ArgumentNullException
         // from TryGetValue. Examples: ("en", "play") gives "Play". If "en" lacked "status.ready",
@@ -1009,6 +1009,6 @@ public sealed class LauncherLocalizationService
         // "fr", both dictionary steps read the same table, so a missing key goes straight to the
         // key itself. Because the fallback is silent, a key missing from one language shows up
         // only as French text on screen.
-        return Resources[c].TryGetValue(key, out string? v) ? v : (Resources["fr"].TryGetValue(key, out string? fr) ? fr : key);
+        return Resources[language].TryGetValue(key, out string? text) ? text : (Resources["fr"].TryGetValue(key, out string? fr) ? fr : key);
     }
 }
