@@ -204,7 +204,7 @@ public static class ReleaseVerifier
     }
 }
 
-    public sealed record PublishedManifest(Manifest Manifest, byte[] Bytes, string Signature, string ManifestPath);
+    public sealed record PublishedManifest(Manifest Manifest, byte[] Bytes, string? Signature, string ManifestPath);
 
     /// <summary>
     /// Reliable turns false as soon as one manifest cannot be read. OrphanObjects then lists no
