@@ -159,7 +159,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     /// <summary>
     /// Progression globale 0..100 du téléchargement des textures HD (en plus du pourcentage du fichier
-    /// en cours). Renseignée par <see cref="InstallerTexturesAsync"/> pour l'affichage dans le conteneur
+    /// en cours). Renseignée par <see cref="InstallTexturePackAsync"/> pour l'affichage dans le conteneur
     /// de statut du login pendant l'opération.
     /// </summary>
     [ObservableProperty]
