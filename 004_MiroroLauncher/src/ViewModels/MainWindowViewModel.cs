@@ -3042,8 +3042,7 @@ public partial class MainWindowViewModel : ObservableObject
 		EnsureSingleAccountSelection();
 		foreach (SavedAccount account in _state.Accounts)
 		{
-			bool isDefault = !string.IsNullOrWhiteSpace(_state.LastUsername) && account.Username.Equals(_state.LastUsername, StringComparison.OrdinalIgnoreCase);
-			account.IsDefault = isDefault;
+			account.IsDefault = !string.IsNullOrWhiteSpace(_state.LastUsername) && account.Username.Equals(_state.LastUsername, StringComparison.OrdinalIgnoreCase);
 		}
 	}
 
@@ -3579,8 +3578,6 @@ public partial class MainWindowViewModel : ObservableObject
 	/// </summary>
 	private string TaillePaire(long courant, long total)
 	{
-		string total_formate = Taille(total);
-
 		double conversion = 1;
 		int index = 0;
 		double valeurTotal = Math.Max(0, total);
@@ -3602,7 +3599,7 @@ public partial class MainWindowViewModel : ObservableObject
 		string valeurFormatee = index == 0 || valeurCourante >= 100
 			? Math.Round(valeurCourante).ToString(CultureInfo.InvariantCulture)
 			: valeurCourante.ToString("0.0", CultureInfo.InvariantCulture);
-		return (virgule ? valeurFormatee.Replace('.', ',') : valeurFormatee) + " / " + total_formate;
+		return (virgule ? valeurFormatee.Replace('.', ',') : valeurFormatee) + " / " + Taille(total);
 
 	}
 	private string Taille(long octets)
@@ -3958,11 +3955,10 @@ public partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        var selectedBeforeFailure = value.Id;
         // The list is rebuilt after this handler returns, so the selection falls back to the pack
         // in use. The download below is not awaited, and this handler returns before it ends.
         Avalonia.Threading.Dispatcher.UIThread.Post(RefreshTextureResolutions);
-        _ = InstallTexturePackAsync(selectedBeforeFailure);
+        _ = InstallTexturePackAsync(value.Id);
     }
 
     partial void OnHdModeStatusTextChanged(string? value)
