@@ -46,7 +46,7 @@ public sealed class WorldStatusService
     /// quelle suffit). Elle distingue « le serveur ne répond pas » (Offline) de « rien ne passe de
     /// notre côté » (AuthUnreachable). Ne lève jamais.
     /// </summary>
-    public Task<bool> IsLocalServerRunningAsync()
+    public Task<bool> IsNetworkReachableAsync()
     {
         return Task.Run(async () =>
         {

@@ -1,17 +1,13 @@
 using System.Net.Http;
-using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Avalonia.Input;
 using Miroro.Launcher.Models;
 using Miroro.Launcher.Services;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -20,25 +16,10 @@ using Avalonia.Collections;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Miroro.Update;
-using System.Buffers.Text;
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.IO.Pipes;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Principal;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using System.Globalization;
-using System.Text.Encodings.Web;
-using Miroro.Shared;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Platform.Storage;
-using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
-using Avalonia.Controls;
-using System.Runtime.Versioning;
 
 namespace Miroro.Launcher.ViewModels;
 
@@ -441,11 +422,11 @@ public partial class MainWindowViewModel : ObservableObject
         await Task.Delay(TimeSpan.FromMilliseconds(400));
 
         // Test de connectivité en tâche de fond (non bloquant) : sert de référence réseau à la sonde.
-        var localHostTask = _worldStatusService.IsLocalServerRunningAsync();
+        var networkReferenceTask = _worldStatusService.IsNetworkReachableAsync();
         // The connectivity task is started once and passed to every probe, including those inside
         // the loop, so its single result is reused as the network reference for the launcher's
         // lifetime.
-        var status = await _worldStatusService.GetStatusAsync(localHostTask);
+        var status = await _worldStatusService.GetStatusAsync(networkReferenceTask);
         while (true)
         {
             // Change notifications go out only when the status actually changes, so an unchanged
@@ -466,7 +447,7 @@ public partial class MainWindowViewModel : ObservableObject
             // A world that is starting is polled every 2.5 s, while a stable or unknown status is
             // polled every 8 s. The loop never exits on its own.
             await Task.Delay(delay);
-            status = await _worldStatusService.GetStatusAsync(localHostTask);
+            status = await _worldStatusService.GetStatusAsync(networkReferenceTask);
         }
     }
 
