@@ -1,5 +1,3 @@
-using System;
-
 namespace Miroro.Update;
 
 /// <summary>

@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Net.Http;
-
 namespace Miroro.Update;
 
 /// <summary>

@@ -1,20 +1,13 @@
-using System.Buffers;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.IO.Compression;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Threading.Channels;
 using Miroro.Update;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 

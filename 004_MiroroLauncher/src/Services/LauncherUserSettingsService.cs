@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Miroro.Launcher.Models;
-using System;
 using System.IO;
 
 namespace Miroro.Launcher.Services;
